@@ -1,0 +1,9 @@
+namespace Manager.Operations
+{
+    internal interface IWindowService
+    {
+        void CreateWindow();
+
+        void ShowWindow();
+    }
+}

@@ -1,0 +1,17 @@
+using System.IO.Ports;
+using System.Windows;
+using System.Windows.Automation.Peers;
+using System.Windows.Controls;
+using System.Windows.Media.Animation;
+using Manager.Config;
+using Manager.Helpers;
+
+namespace Manager.Views {
+    #region CODEBEHIND
+    public partial class Production : Window {
+        public Production() {
+            InitializeComponent();
+        }
+    }
+    #endregion
+}
