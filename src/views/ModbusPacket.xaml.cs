@@ -1,4 +1,3 @@
-using Manager.Helpers;
 using System.Windows;
 using System.Windows.Controls;
 

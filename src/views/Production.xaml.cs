@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using Manager.Config;
-using Manager.Helpers;
 
 namespace Manager.Views {
     #region CODEBEHIND

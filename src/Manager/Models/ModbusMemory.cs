@@ -97,7 +97,7 @@ namespace Manager.Models
             throw new Exception("Cannot find register.");
         }
 
-        public object GetModbusRegisterValue(string a_modbus_reg_name)
+        public dynamic GetModbusRegisterValue(string a_modbus_reg_name)
         {
             for (int i = 0; i < registers.Length; i++)
             {

@@ -5,8 +5,8 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Diagnostics;
 using Manager.Models;
-using Microsoft.Toolkit.Mvvm.Input;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
 using Manager.Operations;
 using Manager.Properties;
 using Manager.Resources.Languages;
@@ -19,6 +19,7 @@ namespace Manager.ViewModels
     class ModbusPacketViewModel : ViewModelBase
     {  
         public string msg;  
+        public ObservableCollection<CommsLog> CommsLog { get; set; }
         public ModbusPacketViewModel()
         {
             Trace.WriteLine("ModbusPacketViewModel", msg);
@@ -75,6 +76,7 @@ namespace Manager.ViewModels
             Mediator.Subscribe("ModbusViewModelUpdateGUI", ModbusViewModelUpdateGUI);
 
             ModbusPacketVM = new ModbusPacketViewModel();
+            ModbusPacketVM.CommsLog = CommsLog;
             windowModbusPacket.AttachViewModel(ModbusPacketVM);
         }
 

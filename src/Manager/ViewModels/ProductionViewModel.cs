@@ -8,8 +8,8 @@ using Manager.Models;
 using Manager.Operations;
 using Manager.Resources.Languages;
 using Manager.Properties;
-using Microsoft.Toolkit.Mvvm.Input;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Manager.ViewModels
 {

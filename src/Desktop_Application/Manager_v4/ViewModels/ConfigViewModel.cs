@@ -7,7 +7,7 @@ using System.Text;
 using System.Windows;
 using System.Globalization;
 
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using Manager.Models;
 using Manager.Operations;
 using Manager.Resources.Languages;
@@ -101,7 +101,7 @@ namespace Manager.ViewModels
             set
             {
                 _selectedTab = value;
-                NotifyPropertyChanged("Selected");
+                NotifyPropertyChanged("SelectedTab");
             }
         }
         public String DatabasePath
@@ -843,13 +843,13 @@ namespace Manager.ViewModels
                         if (index == -1)    // don't update if can't find
                             continue;
                         index++; // The index begins from zero and with Measurement_Time cannot be zero.
-                        _payload = BitConverter.GetBytes(int.Parse(index.ToString(), NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(index);
                         break;
                     case "Measurement_Interval":
                         index = this.GetParameterIndex(this.MeasurementIntervals, this.SelectedMeasurementIntervals);
                         if (index == -1)    // don't update if can't find
                             continue;
-                        _payload = BitConverter.GetBytes(int.Parse(index.ToString(), NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(index);
                         break;
                     case "Noise_Suppression":
                         index = this.GetParameterIndex(this.NoiseSuppression, this.SelectedNoiseSuppression);
@@ -944,7 +944,7 @@ namespace Manager.ViewModels
                 };
 
                 await Task.Run(() => Mediator.Publish("ModbusCommsTx", _object));
-                if (this._probe.ActiveError != CommsError.NONE)
+                if (this._probe.ActiveError != MainProbe.ErrorCodes.NONE)
                 {
                     var _error_hash = new Dictionary<string, string>()
                     {
@@ -1031,6 +1031,8 @@ namespace Manager.ViewModels
          {
             this.NotifyPropertyChanged("Probe");
             this.NotifyPropertyChanged("IsEnabled");
+            this.NotifyPropertyChanged("ProductionMode");
+            this.NotifyPropertyChanged("DefaultVisible");
 
             if (arg != null && ((Dictionary<string, bool>)arg)["UpdateOptions"] == false)
             {

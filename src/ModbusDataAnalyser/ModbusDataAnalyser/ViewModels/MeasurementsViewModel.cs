@@ -1,9 +1,8 @@
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using Microsoft.VisualBasic;
 using Manager.Models;
 using Manager.Operations;
 using Microsoft.Win32;
-using Microsoft.Xaml.Behaviors;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;

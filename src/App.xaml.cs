@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace Manager {
+    public partial class App : Application {
+    }
+}
