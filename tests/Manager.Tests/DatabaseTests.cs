@@ -39,7 +39,9 @@ namespace Manager.Tests
         [Fact]
         public void MissingFileOrUnparsableRowIsRefused()
         {
-            Assert.NotEqual(0, new Database().Load(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv")));
+            Database _database = new Database();
+            Assert.NotEqual(0, _database.Load(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv")));
+            Assert.False(_database.Write());
 
             string _path = CopyOfSample();
             foreach (string _row in new[] { "106,B03,PS-0106,31/02/2025,2.01,,,,,,A1B2C3D4E5F60718,,,,0", "107,B03,PS-0107,03/02/2025,2.01,,,,,,A1B2C3D4E5F60718,,,,free", "1O8,B03,PS-0108,03/02/2025,2.01,,,,,,A1B2C3D4E5F60718,,,,0" })

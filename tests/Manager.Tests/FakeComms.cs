@@ -18,6 +18,7 @@ namespace Manager.Tests
         public static List<MainProbe.State> StatusWhenSent = new List<MainProbe.State>();
         public static List<Dictionary<string, string>> Errors = new List<Dictionary<string, string>>();
         public static Dictionary<string, object> Answers = new Dictionary<string, object>();
+        public static bool Silent;
 
         static FakeComms()
         {
@@ -32,6 +33,7 @@ namespace Manager.Tests
             StatusWhenSent.Clear();
             Errors.Clear();
             Answers.Clear();
+            Silent = false;
             return Probe;
         }
 
@@ -44,8 +46,8 @@ namespace Manager.Tests
             {
                 ((ModbusRegister)_message["Register"]).Value = Answers[((ModbusRegister)_message["Register"]).Name];
             }
-            Probe.ActiveError = MainProbe.ErrorCodes.NONE;
-            Probe.MsgRxd = true;
+            Probe.ActiveError = Silent ? MainProbe.ErrorCodes.NO_RESPONSE : MainProbe.ErrorCodes.NONE;
+            Probe.MsgRxd = !Silent;
         }
     }
 }

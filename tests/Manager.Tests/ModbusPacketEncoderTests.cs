@@ -79,6 +79,8 @@ namespace Manager.Tests
             ModbusRegister _baud = _probe.ModbusMemory.GetModbusRegisterInfo("Baud_Rate");
             _encoder.BuildModbusMessage(_probe, new Dictionary<string, object>() { { "ControlChar", MainProbe.ModbusControlChars.WRITE_HOLDING_REGISTER }, { "Register", _baud }, { "Payload", BitConverter.GetBytes(1) } });
             Assert.Equal(new byte[] { 0x01, 0x10, 0x04, 0x70, 0x00, 0x02, 0x04, 0x00, 0x01, 0x00, 0x00 }, _probe.TxBuff[0].Take(11));
+            var _baud_write = new Dictionary<string, object>() { { "ControlChar", MainProbe.ModbusControlChars.WRITE_HOLDING_REGISTER }, { "Register", _baud }, { "Payload", BitConverter.GetBytes(1) } };
+            Assert.True(_encoder.ParseModbusMessage(_probe, _baud_write, Reply(0x01, 0x10, 0x04, 0x70, 0x00, 0x02)));
 
             var _single = new Dictionary<string, object>() { { "ControlChar", MainProbe.ModbusControlChars.WRITE_HOLDING_REGISTER }, { "Register", _probe.ModbusMemory.GetModbusRegisterInfo("Measurements_Complete") }, { "Payload", new byte[] { 0x12, 0x34 } } };
             _encoder.BuildModbusMessage(_probe, _single);

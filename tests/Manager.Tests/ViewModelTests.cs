@@ -79,6 +79,19 @@ namespace Manager.Tests
         }
 
         [Fact]
+        public async Task LoginWithoutAnAnswerKeepsTheLevelAndLogsTheError()
+        {
+            MainProbe _probe = FakeComms.Start(AccessLevels.USER);
+            FakeComms.Silent = true;
+            HomeViewModel _home = new HomeViewModel(_probe) { Password = "7856" };
+
+            await _home.Button_Login.ExecuteAsync(null);
+
+            Assert.Equal(AccessLevels.USER, _probe.Access);
+            Assert.Equal("NO_RESPONSE", FakeComms.Errors.Single()["Error"]);
+        }
+
+        [Fact]
         public async Task LoginWithTextThatIsNotAHexCodeSendsNothing()
         {
             MainProbe _probe = FakeComms.Start(AccessLevels.USER);
