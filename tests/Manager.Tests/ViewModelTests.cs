@@ -64,6 +64,20 @@ namespace Manager.Tests
         }
 
         [Fact]
+        public async Task ConfigLoadOfProductionTabReadsTheDeviceLocaleThatSaveWrites()
+        {
+            MainProbe _probe = FakeComms.Start(AccessLevels.PRODUCTION);
+            _probe.ModbusMemory.GetModbusRegisterInfo("Device_Name").Value = "Probe";
+            _probe.ModbusMemory.GetModbusRegisterInfo("Application_Name").Value = "Manager";
+            ConfigViewModel _config = new ConfigViewModel(_probe) { SelectedTab = 3 };
+
+            await _config.Button_Load.ExecuteAsync(null);
+
+            Assert.Contains(FakeComms.Sent, x => ((ModbusRegister)x["Register"]).Name == "Device_Locale"
+                && (MainProbe.ModbusControlChars)x["ControlChar"] == MainProbe.ModbusControlChars.READ_HOLDING_REGISTER);
+        }
+
+        [Fact]
         public async Task LoginWritesTheCodeAndTakesTheLevelTheProbeGrants()
         {
             MainProbe _probe = FakeComms.Start(AccessLevels.USER);

@@ -689,7 +689,7 @@ namespace Manager.ViewModels
                     "Bi_Directional_Velocity", "Velocity_Signal_Quality_Cut_off", "Velocity_Fail_Holdoff_Count"},
                 new List<string>(){
                     "Mainstream_Unique_Identifier","Hardware_Serial_Number","Hardware_Manufacture_Date",
-                    "Hardware_Version","Firmware_Version","Unit_Serial_Number", "Unit_Manufacture_Date"},
+                    "Hardware_Version","Firmware_Version","Unit_Serial_Number", "Unit_Manufacture_Date", "Device_Locale"},
             };
             
             this.Probe.Status = MainProbe.State.COMMUNICATING;
