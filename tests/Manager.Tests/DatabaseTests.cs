@@ -69,6 +69,10 @@ namespace Manager.Tests
             Assert.Equal("MP00102", _production.UnitSerialNumber);
             Assert.Equal("IT", _production.DeviceLocale);
             Assert.Equal("3.10", _production.FWVersion);
+
+            Mediator.Publish("UpdateDatabase", new Dictionary<string, string>() { { "FWVersion", "3.20" }, { "index", "999" }, { "BuildDate", "11/12/2026" }, { "Unit_Serial_Number", "MP00999" }, { "DeviceLocale", "UK" }, { "PopUp", "True" } });
+            Assert.Equal("PS-0102", _production.DtbsMfrSerialNumber);
+            Assert.Equal("MP00102", _production.UnitSerialNumber);
         }
     }
 }

@@ -65,7 +65,7 @@ namespace Manager.Models
                 new ModbusRegister{Name = "Velocity_Direction_Reversal", Len = 2, AccessLevel = AccessLevels.USER, ModbusAddress = 41354, Datatype = DataTypes.INT},
                 new ModbusRegister{Name = "Reboot_Product", Len = 2, AccessLevel = AccessLevels.USER, ModbusAddress = 41370, Datatype = DataTypes.INT , Response = false},
                 //Admin
-                new ModbusRegister{Name = "NULL", Len = 16, AccessLevel = AccessLevels.ADMIN, ModbusAddress = 41372, Datatype = DataTypes.INT},
+                new ModbusRegister{Name = "NULL", Len = 2, AccessLevel = AccessLevels.ADMIN, ModbusAddress = 41372, Datatype = DataTypes.INT},
                 //User
                 new ModbusRegister{Name = "Measurements_Complete", Len = 2, AccessLevel = AccessLevels.USER, ModbusAddress = 41374, Datatype = DataTypes.INT},
                 new ModbusRegister{Name = "Velocity_mms", Len = 2, AccessLevel = AccessLevels.USER, ModbusAddress = 41376, Datatype = DataTypes.FLOAT},

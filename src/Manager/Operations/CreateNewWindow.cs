@@ -105,6 +105,8 @@ namespace Manager.Operations
         
             if (WindowOpen == false)
             {
+                error!.Closing -= new CancelEventHandler(HideWindow);
+                error!.Closed -= new EventHandler(CloseWindow);
                 error!.Closing += new CancelEventHandler(HideWindow);
                 error!.Closed += new EventHandler(CloseWindow);
                 error.Show();
@@ -226,6 +228,8 @@ namespace Manager.Operations
 
             if (WindowOpen == false)
             {
+                modbus_packet!.Closing -= new CancelEventHandler(HideWindow);
+                modbus_packet!.Closed -= new EventHandler(CloseWindow);
                 modbus_packet!.Closing += new CancelEventHandler(HideWindow);
                 modbus_packet!.Closed += new EventHandler(CloseWindow);
                 

@@ -535,6 +535,8 @@ namespace Manager.ViewModels
                         if (!OpenSerialPort())
                         {
                             Mediator.Publish("BackAndForthComms", "Cannot open serial port " + _probe.ComPort);
+                            Probe.MsgRxd = false;
+                            Probe.ActiveError = MainProbe.ErrorCodes.NO_RESPONSE;
                             Probe.Status = MainProbe.State.CONNECTED;
                             Mediator.Publish("CommsViewModelUpdateGUI", null);
                             return;

@@ -38,6 +38,12 @@ namespace Manager.ViewModels
 
         private void SaveDatabase()
         {
+            if (_unit_serial_number == null)
+            {
+                MessageBox.Show("No unit data to save. Program a unit first.");
+                return;
+            }
+
             //CurrentDB allows us to check for changes to the database
             Database CurrentDB = new Database();
             if (CurrentDB.Load(Settings.Default.productionDB) != 0)
@@ -49,7 +55,7 @@ namespace Manager.ViewModels
             //check for changes
             foreach (KeyValuePair<int, object[]> entry in CurrentDB.product_db)
             {
-                var changes = entry.Value.Except(ProductionDB.product_db[entry.Key]).Count();
+                var changes = ProductionDB.product_db.ContainsKey(entry.Key) ? entry.Value.Except(ProductionDB.product_db[entry.Key]).Count() : 1;
                 if (changes != 0)
                 {
                     MessageBox.Show(string.Format("Database has changed since last load at MUI {0}. Confirm someone else is not using the database file, and then please refresh the database and try save again.", entry.Value[0]));
@@ -100,6 +106,12 @@ namespace Manager.ViewModels
             Trace.WriteLine("UpdateDatabase", updated_data["BuildDate"]);
             Trace.WriteLine("UpdateDatabase", updated_data["Unit_Serial_Number"]);
             Trace.WriteLine("UpdateDatabase", updated_data["DeviceLocale"]);
+
+            if (!ProductionDB.product_db.ContainsKey(Convert.ToInt32(updated_data["index"])))
+            {
+                Trace.WriteLine("MUI not in database. Escape");
+                return;
+            }
 
             _mui = Convert.ToInt32(updated_data["index"]);
             this.DtbsMfrSerialNumber = ProductionDB.product_db[this._mui][(int)Database.DBPositionIndex.ProbeSerial];

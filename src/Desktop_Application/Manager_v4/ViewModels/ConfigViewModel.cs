@@ -669,6 +669,8 @@ namespace Manager.ViewModels
                 } else
                 {
                     MessageBox.Show("Changed database filepath.");
+                    this.AvailableMUIs = new ObservableCollection<string>(this.ProductionDB.product_db.Keys.Where(key => !(ProductionDB.product_db[key][14] == -1 || ProductionDB.product_db[key][14] == 1)).Select(key => key.ToString()));
+                    NotifyPropertyChanged("AvailableMUIs");
                     Properties.Settings.Default.productionDB = openFileDialogProduction.FileName;
                     DatabasePath = openFileDialogProduction.FileName;
                     Properties.Settings.Default.Save();
@@ -899,7 +901,7 @@ namespace Manager.ViewModels
                         _payload = BitConverter.GetBytes(int.Parse(index.ToString(), NumberStyles.HexNumber));
                         break;
                     case "Mainstream_Unique_Identifier":
-                        _payload = BitConverter.GetBytes(int.Parse(this.SelectedMainstreamUI.ToString(), NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(int.Parse(this.SelectedMainstreamUI.ToString()));
                         break;
                     case "Hardware_Serial_Number":
                         _payload = Encoding.ASCII.GetBytes(_config[2].ToString());
@@ -928,7 +930,7 @@ namespace Manager.ViewModels
                         _payload = unit_manufacture_date.ValueBuff;
                         break;
                     case "Device_Locale":
-                        index = this.GetParameterIndex(this.Locale, this.DeviceLocale);
+                        index = this.GetParameterIndex(this.Locale, this.SelectedLocale);
                         if (index == -1)
                             continue;
                         _payload = BitConverter.GetBytes(int.Parse(index.ToString(), NumberStyles.HexNumber));
@@ -955,6 +957,8 @@ namespace Manager.ViewModels
                     };
 
                     Mediator.Publish("LogError", _error_hash);
+                    this.Probe.Status = MainProbe.State.CONNECTED;
+                    Mediator.Publish("ConfigViewModelUpdateGUI", new Dictionary<string, bool>() { { "UpdateOptions", false } });
                     return;
                 }
             }
@@ -1011,6 +1015,8 @@ namespace Manager.ViewModels
             this.SelectedNoiseSuppression = "Ultra High";
             this.SelectedSignalQualityCutOff = "5%";
             this.SelectedFailHoldOffCount = "5";
+            this.DirectionReversal = false;
+            this.BidirectionVelocity = true;
             await this.Save();
 
             this.SelectedTab = 1;
@@ -1019,8 +1025,6 @@ namespace Manager.ViewModels
             this.SelectedParity = Language.Even;
             this.SelectedDataBits = "8";
             this.SelectedModbusAddress = "1";
-            this.DirectionReversal = false;
-            this.BidirectionVelocity = true;
             this.HistogramAveraging = false;
             await this.Save();
 

@@ -232,6 +232,11 @@ namespace Manager.ViewModels
             dynamic measurement_interval = _probe.ModbusMemory.GetModbusRegisterValue("Measurement_Interval");
             List<int> intervals = new List<int>() { 3600, 15, 30, 60, 120, 300, 600, 900, 1200, 1800, 3600 };
             dynamic measurement_time = _probe.ModbusMemory.GetModbusRegisterValue("Measurement_Time");
+            if (measurement_interval == null || measurement_time == null || measurement_interval < 0 || measurement_interval >= 11)
+            {
+                //unexpected value for measurement interval or time
+                return;
+            }
             _interval_timer = intervals[measurement_interval] - measurement_time;
         }
         private void OpenMeasurementOptions()
@@ -316,6 +321,16 @@ namespace Manager.ViewModels
                     };
                     Mediator.Publish("LogError", error);
 
+                    Probe.Status = MainProbe.State.CONNECTED;
+                    Mediator.Publish("CommsViewModelUpdateGUI", null);
+                    Mediator.Publish("HomeViewModelUpdateGUI", null);
+                    Mediator.Publish("ConfigViewModelUpdateGUI", new Dictionary<string, bool>()
+                    {
+                        {"UpdateOptions", false}
+                    });
+                    Mediator.Publish("MeasurementViewModelUpdateGUI", null);
+                    Mediator.Publish("ModbusViewModelUpdateGUI", null);
+                    Mediator.Publish("FirmwareUpdateViewModelUpdateGUI", null);
                     return;
                 }
 
@@ -332,7 +347,7 @@ namespace Manager.ViewModels
             // Extend the graph axes to fit the new data
             foreach (ChartSeries series in _chartseries)
             {
-                if (series.Visible)
+                if (series.Visible && series.Points.Count > 0)
                 {
                     // Append the new datapoints and edit their references
                     for (int i = 0; i < PlotModel.Series.Count; i++)
@@ -427,11 +442,14 @@ namespace Manager.ViewModels
 
             // Pan graph along X-axis with moving data
             // Change the axis to zoom to the range [timestamp of oldest measurement], [current time]
-            PlotModel.Axes[0].Minimum = _chartseries[0].Datetimes[0];
+            if (_chartseries[0].Datetimes.Count > 0)
+            {
+                PlotModel.Axes[0].Minimum = _chartseries[0].Datetimes[0];
+            }
             PlotModel.Axes[0].Maximum = DateTimeAxis.ToDouble(DateTime.Now);
 
             // Refresh the graph data with new points
-            Dispatcher.CurrentDispatcher.Invoke(() => {
+            Application.Current.Dispatcher.Invoke(() => {
                 PlotModel.InvalidatePlot(true);
                 _xValue++;
             });
@@ -596,7 +614,7 @@ namespace Manager.ViewModels
                         {
                             y_axis_maximum = series.Points.Max();
                         }
-                        y_axis_maximum = (series.Points.Max() + (series.Points.Max()) / 10);
+                        y_axis_maximum = (y_axis_maximum + (y_axis_maximum) / 10);
                         if (y_axis_maximum == 0)
                         {
                             y_axis_maximum += 10;
