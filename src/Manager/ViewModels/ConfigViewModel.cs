@@ -360,9 +360,9 @@ namespace Manager.ViewModels
                 } else
                 {
                     var product_db = this.ProductionDB.product_db[int.Parse(this._selected_mainstream_ui)];
-                    this.MfrDate = product_db[3].ToString("dd/MM/yyyy");
-                    this.PCBVersion = product_db[4].ToString();
-                    this.MfrSerialNumber = product_db[2].ToString();
+                    this.MfrDate = product_db[(int)Database.DBPositionIndex.DateBuild].ToString("dd/MM/yyyy");
+                    this.PCBVersion = product_db[(int)Database.DBPositionIndex.PCBA].ToString();
+                    this.MfrSerialNumber = product_db[(int)Database.DBPositionIndex.ProbeSerial].ToString();
                     this.EncryptionKey = product_db[10].ToString().Substring(0, 8);
                     this.BuildDate = "";
                     this.FWVersion = "";
@@ -489,7 +489,7 @@ namespace Manager.ViewModels
         {
             get
             {
-                if ((int)this.Probe.Access >= 3)
+                if (this.Probe.Access >= AccessLevels.ADMIN)
                 {
                     return Visibility.Visible;
                 } 
@@ -549,7 +549,7 @@ namespace Manager.ViewModels
                     this.AvailableMUIs = new ObservableCollection<string>();
                     foreach (var key in this.ProductionDB.product_db.Keys)
                     {
-                        if (!(ProductionDB.product_db[key][14] == -1 || ProductionDB.product_db[key][14] == 1))
+                        if (!(ProductionDB.product_db[key][(int)Database.DBPositionIndex.Status] == -1 || ProductionDB.product_db[key][(int)Database.DBPositionIndex.Status] == 1))
                         {
                             this.AvailableMUIs.Add(key.ToString());
                         }
@@ -669,7 +669,7 @@ namespace Manager.ViewModels
                 } else
                 {
                     MessageBox.Show("Changed database filepath.");
-                    this.AvailableMUIs = new ObservableCollection<string>(this.ProductionDB.product_db.Keys.Where(key => !(ProductionDB.product_db[key][14] == -1 || ProductionDB.product_db[key][14] == 1)).Select(key => key.ToString()));
+                    this.AvailableMUIs = new ObservableCollection<string>(this.ProductionDB.product_db.Keys.Where(key => !(ProductionDB.product_db[key][(int)Database.DBPositionIndex.Status] == -1 || ProductionDB.product_db[key][(int)Database.DBPositionIndex.Status] == 1)).Select(key => key.ToString()));
                     NotifyPropertyChanged("AvailableMUIs");
                     Properties.Settings.Default.productionDB = openFileDialogProduction.FileName;
                     DatabasePath = openFileDialogProduction.FileName;
@@ -743,7 +743,7 @@ namespace Manager.ViewModels
             byte[] _payload = new byte[20];
             int index = 0;
             dynamic[] _config = new dynamic[] { 1 };
-            if ((int)this.Probe.Access < 3)
+            if (this.Probe.Access < AccessLevels.ADMIN)
             {
                 Trace.WriteLine("Incorrect Access Level.");
                 var _error_hash = new Dictionary<string, string>()
@@ -811,33 +811,33 @@ namespace Manager.ViewModels
                         index = this.GetParameterIndex(this.BaudRates, this.SelectedBaudRate);
                         if (index == -1)    // don't update if can't find
                             continue;
-                        _payload = BitConverter.GetBytes(int.Parse(index.ToString()));
+                        _payload = BitConverter.GetBytes(index);
                         break;
                     case "Stop_Bits":
                         index = this.GetParameterIndex(this.StopBits, this.SelectedStopBit);
                         if (index == -1)    // don't update if can't find
                             continue;
                         index++;  // The index begins from zero and with Stop Bits cannot be zero.
-                        _payload = BitConverter.GetBytes(int.Parse(index.ToString()));
+                        _payload = BitConverter.GetBytes(index);
                         break;
                     case "Data_Bits":
                         index = this.GetParameterIndex(this.DataBits, this.SelectedDataBits);
                         if (index == -1)    // don't update if can't find
                             continue;
                         index = index + 8;  // The selectable options begin from 8 but can't initiated with a zero value.
-                        _payload = BitConverter.GetBytes(int.Parse(index.ToString()));
+                        _payload = BitConverter.GetBytes(index);
                         break;
                     case "Parity":
                         index = this.GetParameterIndex(this.Parity, this.SelectedParity);
                         if (index == -1)    // don't update if can't find
                             continue;
-                        _payload = BitConverter.GetBytes(int.Parse(index.ToString()));
+                        _payload = BitConverter.GetBytes(index);
                         break;
                     case "Modbus_Server_Address":
                         index = short.Parse(this.SelectedModbusAddress);
                         if (index == -1)    // don't update if can't find
                             continue;
-                        _payload = BitConverter.GetBytes(int.Parse(index.ToString()));
+                        _payload = BitConverter.GetBytes(index);
                         break;
                     case "Measurement_Time":
                         index = this.GetParameterIndex(this.MeasurementTimes, this.SelectedMeasurementTimes);
@@ -857,13 +857,13 @@ namespace Manager.ViewModels
                         index = this.GetParameterIndex(this.NoiseSuppression, this.SelectedNoiseSuppression);
                         if (index == -1)    // don't update if can't find
                             continue;
-                        _payload = BitConverter.GetBytes(int.Parse(index.ToString(), NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(index);
                         break;
                     case "MAMS_Cycle_Count":
                         index = this.GetParameterIndex(this.MAMSCycleCount, this.SelectedMAMSCycleCount);
                         if (index == -1)    // don't update if can't find
                             continue;
-                        _payload = BitConverter.GetBytes(int.Parse(index.ToString(), NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(index);
                         break;
                     case "Velocity_Direction_Reversal":
                         if (this.DirectionReversal == true)
@@ -875,19 +875,19 @@ namespace Manager.ViewModels
                         {
                             index = 0;
                         }
-                        _payload = BitConverter.GetBytes(int.Parse(index.ToString(), NumberStyles.HexNumber)); 
+                        _payload = BitConverter.GetBytes(index); 
                         break;
                     case "Velocity_Signal_Quality_Cut_off":
                         index = this.GetParameterIndex(this.SignalQualityCutOff, this.SelectedSignalQualityCutOff);
                         if (index == -1)
                             continue;
-                        _payload = BitConverter.GetBytes(int.Parse(index.ToString(), NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(index);
                         break;
                     case "Velocity_Fail_Holdoff_Count":
                         index = this.GetParameterIndex(this.FailHoldOffCount, this.SelectedFailHoldOffCount);
                         if (index == -1)
                             continue;
-                        _payload = BitConverter.GetBytes(int.Parse(index.ToString(), NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(index);
                         break;
                     case "Bi_Directional_Velocity":
                         if (this.BidirectionVelocity == true)
@@ -898,24 +898,24 @@ namespace Manager.ViewModels
                         {
                             index = 0;
                         }
-                        _payload = BitConverter.GetBytes(int.Parse(index.ToString(), NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(index);
                         break;
                     case "Mainstream_Unique_Identifier":
-                        _payload = BitConverter.GetBytes(int.Parse(this.SelectedMainstreamUI.ToString()));
+                        _payload = BitConverter.GetBytes(int.Parse(this.SelectedMainstreamUI));
                         break;
                     case "Hardware_Serial_Number":
-                        _payload = Encoding.ASCII.GetBytes(_config[2].ToString());
+                        _payload = Encoding.ASCII.GetBytes(_config[(int)Database.DBPositionIndex.ProbeSerial].ToString());
                         Array.Resize(ref _payload, 32);
                         break;
                     case "Hardware_Manufacture_Date":
                         ModbusRegister manufacture_date = this.Probe.ModbusMemory.GetModbusRegisterInfo("Hardware_Manufacture_Date");
-                        manufacture_date.Value = _config[3];
+                        manufacture_date.Value = _config[(int)Database.DBPositionIndex.DateBuild];
                         manufacture_date.EncodeDatatype();
                         _payload = manufacture_date.ValueBuff;
                         break;
                     case "Hardware_Version":
                         ModbusRegister hardware_version = this.Probe.ModbusMemory.GetModbusRegisterInfo("Hardware_Version");
-                        hardware_version.Value = _config[4].ToString();
+                        hardware_version.Value = _config[(int)Database.DBPositionIndex.PCBA].ToString();
                         hardware_version.EncodeDatatype();
                         _payload = hardware_version.ValueBuff;
                         break;
@@ -933,7 +933,7 @@ namespace Manager.ViewModels
                         index = this.GetParameterIndex(this.Locale, this.SelectedLocale);
                         if (index == -1)
                             continue;
-                        _payload = BitConverter.GetBytes(int.Parse(index.ToString(), NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(index);
                         break;
                 }
                 
@@ -1019,7 +1019,7 @@ namespace Manager.ViewModels
             this.BidirectionVelocity = true;
             await this.Save();
 
-            this.SelectedTab = 1;
+            this.SelectedTab = MODBUS_TAB;
             this.SelectedBaudRate = "19200";
             this.SelectedStopBit = "1";
             this.SelectedParity = Language.Even;
@@ -1028,7 +1028,7 @@ namespace Manager.ViewModels
             this.HistogramAveraging = false;
             await this.Save();
 
-            this.SelectedTab = 3;
+            this.SelectedTab = PRODUCTION_TAB;
         }
 
         public void ConfigViewModelUpdateGUI(object arg)
@@ -1226,12 +1226,10 @@ namespace Manager.ViewModels
 
         private int GetParameterIndex(ObservableCollection<string> a_list, string a_selected_item)
         {
-            BitConverter.GetBytes(short.Parse("0", NumberStyles.HexNumber));
             for (int i = 0; i < a_list.Count; i++) 
             {
                 if (a_list[i] == a_selected_item)
                 {
-                    BitConverter.GetBytes(short.Parse(i.ToString(), NumberStyles.HexNumber));
                     return i;
                 }
             }
@@ -1252,7 +1250,7 @@ namespace Manager.ViewModels
             var hash = new Dictionary<string, string>()
             {
                 { "FWVersion", this.FWVersion },
-                { "index", this.SelectedMainstreamUI.ToString() },
+                { "index", this.SelectedMainstreamUI },
                 { "BuildDate", this.BuildDate },
                 { "Unit_Serial_Number", this.DeviceSerialNumber },
                 { "DeviceLocale", this.DeviceLocale },
