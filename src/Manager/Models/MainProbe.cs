@@ -40,7 +40,7 @@ namespace Manager.Models
         }
 
         private int _modbus_addr;
-        private State _connected;
+        private State _status;
         private bool _msg_rxd;
 
         public int ModbusAddr {
@@ -49,8 +49,8 @@ namespace Manager.Models
         }
 
         public State Status {
-            get => _connected;
-            set => _connected = value;
+            get => _status;
+            set => _status = value;
         }
 
         public bool MsgRxd {

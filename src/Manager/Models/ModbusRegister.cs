@@ -143,7 +143,6 @@ namespace Manager.Models
                         Value = "";
                         for (int i = 0; i < a_payload.Length; i++)
                         {
-                            a_payload[i] = (byte)(a_payload[i] & 0xFFFF);
                             Value += $"{a_payload[i] & 0xFF:X}".PadLeft(2, '0'); // hex
                         }
                         break;

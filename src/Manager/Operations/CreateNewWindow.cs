@@ -232,8 +232,7 @@ namespace Manager.Operations
                 modbus_packet!.Closed -= new EventHandler(CloseWindow);
                 modbus_packet!.Closing += new CancelEventHandler(HideWindow);
                 modbus_packet!.Closed += new EventHandler(CloseWindow);
-                
-                ModbusPacketViewModel vm = (ModbusPacketViewModel)modbus_packet.DataContext;
+
                 modbus_packet.Show();
                 WindowOpen = true;
                 ViewDestroyed = false;
@@ -263,9 +262,8 @@ namespace Manager.Operations
         public void HideWindow(object? sender, CancelEventArgs e)
         {
             WindowOpen = false;
-            ModbusPacketViewModel modbus_vm = (ModbusPacketViewModel)modbus_packet!.DataContext;
             e.Cancel = true; // this happens when user closes window
-            modbus_packet.Hide();
+            modbus_packet!.Hide();
         }
 
         public void CloseWindow(object? sender, EventArgs e)

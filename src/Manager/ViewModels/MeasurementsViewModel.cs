@@ -34,7 +34,7 @@ namespace Manager.ViewModels
         private Dictionary<string, double> TEMPERATURE_CONVERSIONS = new Dictionary<string, double>() { { "Celsius", 5 }, { "Fahrenheit", 9 } };
 
         // Variables for reading Modbus values
-        System.Timers.Timer dispatcherTimer = new System.Timers.Timer();
+        System.Timers.Timer measurementTimer = new System.Timers.Timer();
         private int _interval_timer;
 
         // Backing fields for properties
@@ -200,12 +200,12 @@ namespace Manager.ViewModels
             PlotModel = CreatePlotModel();
             HistoModel = CreateHistoModel();
 
-            // Assign dispatcher event and interval
-            dispatcherTimer.Elapsed += new ElapsedEventHandler(dispatcherTimer_Tick);
-            dispatcherTimer.Interval = 1000;
+            // Assign timer event and interval
+            measurementTimer.Elapsed += new ElapsedEventHandler(measurementTimer_Tick);
+            measurementTimer.Interval = 1000;
 
-            // Start dispatcher measurement loop.
-            dispatcherTimer.Start();
+            // Start measurement loop.
+            measurementTimer.Start();
         }
 
         // Command bindings
@@ -249,8 +249,8 @@ namespace Manager.ViewModels
         }
 
 
-        // Dispatch timer for measurements
-        private void dispatcherTimer_Tick(object sender, EventArgs e)
+        // Timer for measurements
+        private void measurementTimer_Tick(object sender, EventArgs e)
         {
             if (_probe.Status != MainProbe.State.CONNECTED)
             {

@@ -153,7 +153,7 @@ namespace Manager.ViewModels
 
             Application.Current.Dispatcher.Invoke(() =>
             {
-                CommsLog.Add(new CommsLog() { Text = (string)a_msg, Colour = _col, FontWeight = _weight });
+                CommsLog.Add(new CommsLog() { Text = _msg, Colour = _col, FontWeight = _weight });
             });
 
         }
